@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using DayNightCycle;
-using HG.DataPersistence;
 using Helpers;
-using UI.Saving;
 
 namespace BusinessBridge
 {
@@ -72,6 +69,43 @@ namespace BusinessBridge
             BridgeLog.Info("session", templatesRemoved == 0 && layoutsRemoved == 0
                 ? $"city session end: nothing left to remove; {Registrations.Count} registration(s) kept"
                 : $"city session end: removed {templatesRemoved} template(s) and {layoutsRemoved} layout(s); {Registrations.Count} registration(s) kept");
+        }
+
+        /// <summary>
+        /// Validates a provider's registration and keeps it across city loads, replacing an earlier one of the
+        /// same key; applied at once during a city session, else at the next BeginSession. Never throws.
+        /// </summary>
+        internal static RegistrationResult Register(AiBusinessRegistration registration, string caller)
+        {
+            var result = new RegistrationResult();
+            try
+            {
+                HashSet<string> reserved = ReservedBusinessNames(registration?.ProviderId, registration?.BusinessTypeName);
+                ActiveRegistration active = RegistrationValidator.Build(registration, caller, reserved, result.Messages);
+                if (active == null)
+                {
+                    BridgeLog.Warn("registration", $"registration {registration?.ProviderId}|{registration?.BusinessTypeName} from assembly {caller} {result}");
+                    return result;
+                }
+                Registrations.TryGetValue(active.Key, out ActiveRegistration replaced);
+                Registrations[active.Key] = active;
+                result.Accepted = true;
+                result.TemplatesCreated = active.Templates.Count;
+                if (_sessionActive) Apply("register " + active.Key);
+                // As in UnregisterProvider, the replaced templates are destroyed only after the
+                // reapply has taken them out of the live cache.
+                if (replaced != null)
+                    foreach (AiBusinessDefault template in replaced.Templates) TemplateFactory.Destroy(template);
+                result.TemplatesActive = active.Templates.Count(Applied.Contains);
+                BridgeLog.Info("registration", $"registration {active.Key} from assembly {caller}{(replaced != null ? " (replaces the earlier one)" : string.Empty)} {result}");
+            }
+            catch (Exception e)
+            {
+                result.Accepted = false;
+                result.Messages.Add("registration failed: " + e.GetType().Name + ": " + e.Message);
+                BridgeLog.Warn("registration", "registration failed: " + e);
+            }
+            return result;
         }
 
         /// <summary>Disposable-provider teardown support. Template SOs from the removed registrations are destroyed.</summary>
@@ -194,7 +228,7 @@ namespace BusinessBridge
             BridgeLog.Info("apply", line.ToString());
             // Logos are ensured only after Applied holds the new set.
             LogoProvider.EnsureLogos(Applied);
-            BridgeEvents.Sweep("after apply", announceQueued: false);
+            BridgeEvents.Sweep("after apply", summarize: false);
         }
 
         /// <summary>Guard: reassert injection when the live game caches forgot our entries.</summary>
@@ -214,7 +248,7 @@ namespace BusinessBridge
             Verify(reason);
             LogoProvider.EnsureLogos(Applied);
             LogoProvider.RenderPending();
-            BridgeEvents.Sweep(reason, announceQueued: true);
+            BridgeEvents.Sweep(reason, summarize: true);
             BridgeLog.Info("state", Describe());
         }
 

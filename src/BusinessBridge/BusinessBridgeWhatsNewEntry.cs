@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using BAModAPI;
-using HGPlugins;
 
 namespace BusinessBridge
 {

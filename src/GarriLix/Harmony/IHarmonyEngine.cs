@@ -4,6 +4,24 @@ using System.Linq;
 using System.Reflection;
 
 namespace GarriLix.Harmony {
+    /// <summary>Where an engine implementation came from.</summary>
+    internal enum EngineTier {
+        SharedPublic,
+        GarriLixPrivate,
+    }
+
+    /// <summary>State of a feature.</summary>
+    internal enum FeatureState {
+        /// <summary>The feature has not run yet.</summary>
+        NotRun,
+        /// <summary>The feature is running.</summary>
+        ActiveNormally,
+        /// <summary>The feature is running through a fallback.</summary>
+        ActiveViaFallback,
+        /// <summary>The feature has been switched off.</summary>
+        Disabled,
+    }
+
     /// <summary>
     /// The Harmony operations GarriLix needs, with the backing library left open.
     /// The interface never names a Harmony type: the library is bound late

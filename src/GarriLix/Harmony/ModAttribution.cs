@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BigAmbitions.ModsInternal;
 
@@ -45,6 +46,13 @@ namespace GarriLix.Harmony {
             // A dynamic assembly has no file on disk, so no mod folder can hold it.
             try { return asm.IsDynamic ? null : ModForPath(asm.Location); }
             catch { return null; }
+        }
+
+        /// <summary>The Workshop item id of a mod folder (workshop/content/1331550/&lt;id&gt;), or null.</summary>
+        static string WorkshopId(string root) {
+            var folder = new DirectoryInfo(root.TrimEnd('\\', '/'));
+            return folder.Parent?.Name == "1331550" && folder.Name.Length > 0 && folder.Name.All(char.IsDigit)
+                ? folder.Name : null;
         }
 
         /// <summary>Drops the " (Workshop n)" / " (local mod)" suffix, for term matching.</summary>
