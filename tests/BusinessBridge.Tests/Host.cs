@@ -44,6 +44,31 @@ namespace BusinessBridge.Tests
             LocalizorManager.Load(Path.Combine(AppContext.BaseDirectory, "Localization", "en.json"));
         }
 
+        /// <summary>A provider's TeaShop registration: a layout file (small) and an inline layout (medium).</summary>
+        internal static AiBusinessRegistration TeaShop(params AiBusinessTemplate[] templates)
+        {
+            string file = Path.Combine(Home, "provider", "teashop_standard.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, Layout("building_s", "Tea"));
+            return new AiBusinessRegistration
+            {
+                ProviderId = "test.teashop", BusinessTypeName = "TeaShop", LayoutName = "teashop_standard",
+                TemplateDonorBusinessType = "Supermarket", LayoutFiles = { file },
+                LayoutContents = { new AiBusinessLayout("teashop_standard", Layout("building_m", "Cup")) },
+                Templates = templates.ToList(),
+            };
+        }
+
+        internal static string Layout(string size, string product, string type = "TeaShop") =>
+            "{ \"BusinessType\": \"" + type + "\", \"BuildingSize\": \"" + size + "\", \"BuildingVersion\": 1, \"Items\": ["
+            + " { \"itemName\": \"ProductShelf\", \"playerItemPurchaserSettings\": { \"enabled\": true, \"itemName\": \"" + product + "\" } },"
+            + " { \"itemName\": \"CashRegister\" } ] }";
+
+        internal static AiBusinessTemplate Template(string name, AiBusinessGoodsSource source = AiBusinessGoodsSource.Import, string rival = "") =>
+            new AiBusinessTemplate { BusinessName = name, GoodsSource = source, CorporationRivalId = rival };
+
+        internal static AiBusinessDefault[] Cache() => Helpers.CompetitionHelper.GetAllBusinessDefaults();
+
         internal static ModContext Context() =>
             new ModContext { ModId = ModRoot, ModRootPath = ModRoot, Logger = new ModLogger() };
 
