@@ -105,6 +105,27 @@ namespace BusinessBridge.Tests
                 if (live != null) UnityEngine.Object.Destroy(((Component)live).gameObject);
         }
 
+        /// <summary>Game start, then the Mods Settings page: the mod's rows spawned from the game's button template, by label.</summary>
+        internal static (IModBigAmbitions Entry, Dictionary<string, GameObject> Rows, Transform Content) OpenOptions()
+        {
+            IModBigAmbitions entry = Entries<ModEntryOnInitializationLoadAttribute>().Single();
+            entry.OnLoadAsync(Context()).Wait();
+            var page = new GameObject("ModsSettings");
+            page.AddComponent<BigAmbitions.ModsInternal.ModOptionsViewController>().modOptionsButtonPrefab =
+                BigAmbitions.ModsInternal.ModOptionsControl.CreateTemplate();
+            var content = new GameObject("Content");
+            content.transform.parent = page.transform;
+            var rows = new Dictionary<string, GameObject>();
+            foreach (ModOption option in OptionsService.Registered[ModRoot].Options)
+            {
+                option.SpawnUi(content.transform, ModRoot);
+                if (option.Label != null) rows[option.Label] = content.transform.children.Last().gameObject;
+            }
+            return (entry, rows, content.transform);
+        }
+
+        internal static void Click(GameObject row) => row.GetComponentsInChildren<UnityEngine.UI.Button>(true).Single().Click();
+
         internal static string Log() => File.ReadAllText(Path.Combine(Data, "BusinessBridge", "Logs", "businessbridge.log"));
     }
 
