@@ -146,10 +146,10 @@ public class HelpSystem : InstanceBehavior<HelpSystem>
     {
         if (!_isInitialized) ReloadHelpStructure();
         IsOpen = open;
-        HelpStructurePageEntry page = _categories.SelectMany(c => c.Pages).FirstOrDefault(p => p.Slug == slug);
-        OpenSlug = open && page != null ? slug : null;
-        OpenPage = OpenSlug == null ? null
-            : LocalizorManager.GetLocalization(page.PageLocalizorKeyPrefix + "_title") + ": " + LocalizorManager.GetLocalization(page.PageLocalizorKeyPrefix + "_text");
+        // A page is found by its slug, listed in the sidebar or not.
+        string prefix = _categories.SelectMany(c => c.Pages).FirstOrDefault(p => p.Slug == slug)?.PageLocalizorKeyPrefix ?? slug;
+        OpenSlug = open ? slug : null;
+        OpenPage = open ? LocalizorManager.GetLocalization(prefix + "_title") + ": " + LocalizorManager.GetLocalization(prefix + "_text") : null;
     }
 }
 
