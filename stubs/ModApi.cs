@@ -127,11 +127,9 @@ namespace BigAmbitions.Mods
     {
         public ModOption(string id, string label)
         {
-            Id = id;
             Label = label;
         }
 
-        public string Id { get; }
         public string Label { get; }
 
         /// <summary>Spawns the row from the page's template, as the game's own options do.</summary>

@@ -143,7 +143,6 @@ namespace BusinessBridge.Tests
         {
             Host.UnloadCity();
             BusinessBridgeApi.UnregisterProvider("test.teashop");
-            BusinessBridgeApi.UnregisterProvider("test.other");
             BusinessLayoutSets.BusinessLayoutSetHelper.GetAllBusinessLayoutSets().Clear();
         }
     }
