@@ -166,8 +166,10 @@ namespace BusinessBridge
             if (others.Length == 0)
             {
                 // The cache is momentarily empty: the game is shutting down or the cache
-                // has not loaded yet, so nothing is injected now.
+                // has not loaded yet, so nothing is injected now, and what was injected before is
+                // taken out.
                 LayoutStore.RemoveAll();
+                if (Applied.Count > 0) TemplateCacheAdapter.RemoveBridgeTemplates();
                 Applied.Clear();
                 BridgeLog.Info("apply", $"apply ({reason}): the game has no AI templates loaded (shutdown or not yet loaded); nothing injected");
                 return;

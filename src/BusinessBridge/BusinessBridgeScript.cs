@@ -399,10 +399,10 @@ namespace BusinessBridge
 
         // Sizes of the type's buildings that special rivals may operate in, by
         // the game's own rule. A corporate template using an uncovered size would
-        // make the game's own settings throw.
+        // make the game's own settings throw. With no buildings loaded there are no such sizes.
         private static List<string> SpecialRivalSizes(string buildingType)
         {
-            return BuildingHelper.allBuildings
+            return (BuildingHelper.allBuildings ?? new List<Buildings.Building>())
                 .Where(b => b != null && b.BuildingType == buildingType)
                 .Select(b => b.BuildingSize + "|" + b.BuildingVersion)
                 .Distinct()

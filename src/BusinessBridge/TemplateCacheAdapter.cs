@@ -203,6 +203,7 @@ namespace BusinessBridge
         internal static void WriteJson(Json json, IReadOnlyCollection<AiBusinessDefault> applied)
         {
             json.Object("cache");
+            bool arrayOpen = false;
             try
             {
                 json.Prop("adapterAvailable", IsAvailable(out string failure));
@@ -219,6 +220,7 @@ namespace BusinessBridge
                 var liveSet = new HashSet<AiBusinessDefault>(all.Where(d => d != null));
                 json.Prop("liveContainsAllApplied", applied.All(liveSet.Contains));
                 json.Array("byBusinessType");
+                arrayOpen = true;
                 // A null type name groups under the empty string. Ordinal ordering keeps the
                 // output stable between runs.
                 foreach (IGrouping<string, AiBusinessDefault> group in all.Where(d => d != null)
@@ -228,9 +230,12 @@ namespace BusinessBridge
                         .Prop("fromBusinessBridge", group.Count(TemplateFactory.IsBridgeTemplate)).EndObject();
                 }
                 json.EndArray();
+                arrayOpen = false;
             }
             catch (Exception ex)
             {
+                // An array left open by the failure is closed first, so the error lands in "cache".
+                if (arrayOpen) json.EndArray();
                 // The message goes through Anon.Text before it reaches the bundle.
                 json.Prop("error", ex.GetType().Name + ": " + Anon.Text(ex.Message));
             }

@@ -92,6 +92,16 @@ namespace BusinessBridge.Tests
         }
 
         [Fact]
+        public void ARegistrationMadeBeforeAnyBuildingIsLoadedIsBuilt()
+        {
+            Helpers.BuildingHelper.allBuildings = null;
+
+            RegistrationResult result = BusinessBridgeApi.Register(TeaShop(Template("Leaf & Cup"), Template("TeaCorp Express", rival: "teacorp")));
+
+            Assert.Equal((true, 2), (result.Accepted, result.TemplatesCreated));
+        }
+
+        [Fact]
         public void ALayoutOfAnotherBusinessTypeRejectsTheRegistration()
         {
             AiBusinessRegistration registration = TeaShop(Template("Leaf & Cup"));
