@@ -138,7 +138,7 @@ namespace BusinessBridge
 
         private static string LoadOrCreateSalt(string persistent)
         {
-            string path = Combine(Combine(persistent, "BusinessBridge"), SaltFileName);
+            string path = Combine(Combine(persistent, ModIdentity.Name), SaltFileName);
             try
             {
                 if (File.Exists(path))

@@ -47,7 +47,7 @@ namespace BusinessBridge
             _sessionActive = true;
             if (!TemplateCacheAdapter.IsAvailable(out string unavailable))
             {
-                BridgeLog.Error("session", $"BusinessBridge 0.1.0-beta.5 does not match this game version ({EnvironmentReport.GameVersionString()}): "
+                BridgeLog.Error("session", $"{ModIdentity.Name} {ModIdentity.Version} does not match this game version ({EnvironmentReport.GameVersionString()}): "
                     + unavailable + ". AI integration is disabled for this session; the game's AI template cache is untouched. BusinessBridge needs an update.");
                 NotifyIncompatible();
                 return;

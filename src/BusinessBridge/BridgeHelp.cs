@@ -42,8 +42,8 @@ namespace BusinessBridge
                     () => Open(Troubleshooting),
                     LogPrefix,
                     m => Info(m), m => Warn(m));
-                CompatSession session = new CompatSession("BusinessBridge",
-                    "0.1.0-beta.5", HarmonyId, LogPrefix,
+                CompatSession session = new CompatSession(ModIdentity.Name,
+                    ModIdentity.Version, HarmonyId, LogPrefix,
                     modRootPath, m => Info(m), m => Warn(m), notices);
                 session.Run(new[] { HelpFeature() });
                 _session = session;

@@ -74,7 +74,7 @@ namespace BusinessBridge
     public static class BusinessBridgeApi
     {
         /// <summary>Interface contract version, for providers' assertions.</summary>
-        public const string Version = "0.1.0-beta.5";
+        public const string Version = ModIdentity.Version;
         /// <summary>
         /// Public beta API contract stage.
         /// </summary>

@@ -35,7 +35,7 @@ namespace BusinessBridge
                 ModOptions options = new ModOptions().AddHeader("businessbridge_options_header");
                 CaptionedButtonOption.AddTo(options, "businessbridge_options_help",
                     "businessbridge_options_help_button",
-                    () => Guard("help", () => BridgeHelp.Open("businessbridge-overview")));
+                    () => Guard("help", () => BridgeHelp.Open(BridgeHelp.Overview)));
                 options.AddToggle(IncludePlayerLogOptionId,
                     "businessbridge_options_include_player_log", false,
                     value => Guard("player log option", () =>

@@ -24,7 +24,7 @@ namespace BusinessBridge
         /// </summary>
         internal static string Root
         {
-            get { return _root ?? (_root = Path.Combine(Application.persistentDataPath, "BusinessBridge")); }
+            get { return _root ?? (_root = Path.Combine(Application.persistentDataPath, ModIdentity.Name)); }
         }
 
         internal static string LogsDir
@@ -208,9 +208,7 @@ namespace BusinessBridge
         /// <summary>Lines describing the environment for the diagnostic log.</summary>
         internal static IEnumerable<string> Describe()
         {
-            // These version strings are repeated in WriteJson; the two places have to be changed
-            // together.
-            yield return "BusinessBridge 0.1.0-beta.5 (contract beta-2)";
+            yield return ModIdentity.Name + " " + ModIdentity.Version + " (contract " + BusinessBridgeApi.ContractStage + ")";
             yield return "Big Ambitions " + GameVersionString() + ", Unity " + Safe(() => Application.unityVersion) +
                 ", " + Safe(() => SystemInfo.operatingSystem);
             yield return "diagnostics folder " + Anon.Text(Diagnostics.Root);
@@ -261,8 +259,8 @@ namespace BusinessBridge
         internal static void WriteJson(Json json)
         {
             json.Object();
-            json.Prop("businessBridgeVersion", "0.1.0-beta.5");
-            json.Prop("contractStage", "beta-2");
+            json.Prop("businessBridgeVersion", ModIdentity.Version);
+            json.Prop("contractStage", BusinessBridgeApi.ContractStage);
             json.Prop("gameVersion", GameVersionString());
             json.Prop("gameBuildNumber", GameBuildNumber());
             json.Prop("unityVersion", Safe(() => Application.unityVersion));

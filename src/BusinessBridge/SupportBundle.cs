@@ -213,7 +213,7 @@ namespace BusinessBridge
             var sb = new StringBuilder();
             sb.AppendLine("BusinessBridge support bundle");
             sb.AppendLine("Created " + DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)
-                + " by BusinessBridge 0.1.0-beta.5.");
+                + " by " + ModIdentity.Name + " " + ModIdentity.Version + ".");
             sb.AppendLine();
             sb.AppendLine("This file was created on your machine and was not sent anywhere. Attach it to a bug report");
             sb.AppendLine("if you want to; delete it if you do not.");

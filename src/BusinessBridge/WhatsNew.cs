@@ -101,7 +101,7 @@ namespace BusinessBridge
                                             System.Collections.Generic.IDictionary<string, string> saveData)
         {
             return WhatsNewStore.Newest(WhatsNewStore.Read(characterId),
-                                        SaveStore.Read(saveData, "BusinessBridge.v1.whatsnew_seen"));
+                                        SaveStore.Read(saveData, SaveStore.WhatsNewSeenKey));
         }
 
         static void TryShow()
