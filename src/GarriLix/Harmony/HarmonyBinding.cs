@@ -50,16 +50,16 @@ namespace GarriLix.Harmony {
             foreach (var a in all) {
                 // The flavour is probed FIRST and everything else afterwards:
                 // a non-Harmony assembly is never asked its location.
-                var flaPath = Flavour(a);
+                var flavour = Flavour(a);
                 // Flavour also returns "not-harmony" for dynamic assemblies and whenever probing
                 // throws, so those assemblies are dropped here as well.
-                if (flaPath == "not-harmony") continue;
+                if (flavour == "not-harmony") continue;
                 var loc = SafeLocation(a);
                 result.Add(new HarmonyAssemblyInfo {
                     Assembly = a,
                     Name = SafeName(a),
                     Version = SafeVersion(a),
-                    Flavour = flaPath,
+                    Flavour = flavour,
                     Location = loc,
                     Mvid = SafeMvid(a),
                     Supplier = ModAttribution.ModForPath(loc)
