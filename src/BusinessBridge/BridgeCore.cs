@@ -28,8 +28,7 @@ namespace BusinessBridge
         {
             get
             {
-                string unavailable;
-                return _sessionActive && TemplateCacheAdapter.IsAvailable(out unavailable);
+                return _sessionActive && TemplateCacheAdapter.IsAvailable(out _);
             }
         }
 

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
 using BAModAPI;
 using BigAmbitions.Mods;
-using GarriLix.Help;
 using GarriLix.Harmony;
 using GarriLix.Options;
-using BusinessBridge;
 using UI.Notification;
 
 namespace BusinessBridge

@@ -49,12 +49,12 @@ namespace BusinessBridge
             try
             {
                 string persistent = UnityEngine.Application.persistentDataPath;
-                string ModsLocal = Path.Combine(persistent, "ModsLocal");
+                string modsLocal = Path.Combine(persistent, "ModsLocal");
                 string gameParent = Directory.GetParent(UnityEngine.Application.dataPath)?.FullName;
 
                 AddPath("absolute user profile path", Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), list);
                 AddPath("absolute Documents path", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), list);
-                AddPath("absolute ModsLocal path", ModsLocal, list);
+                AddPath("absolute ModsLocal path", modsLocal, list);
                 AddPath("absolute game path", gameParent, list);
 
                 // Two levels above the game folder. When gameParent is null the Workshop path is
@@ -199,8 +199,7 @@ namespace BusinessBridge
             foreach (LayoutSource source in sources)
             {
                 string label = source.Label;
-                string problem;
-                BusinessLayoutSet set = source.Load(out problem);
+                BusinessLayoutSet set = source.Load(out string problem);
                 // The loader's own message is used as given, without the label.
                 if (set == null) return Fail(messages, problem, null);
 
@@ -320,22 +319,18 @@ namespace BusinessBridge
         private static List<LayoutSource> LayoutSources(AiBusinessRegistration r)
         {
             List<LayoutSource> sources = new List<LayoutSource>();
-            IEnumerable<string> files = r.LayoutFiles;
             // A null LayoutFiles or LayoutContents counts as empty. Files come first, then inline
             // contents.
-            foreach (string path in files ?? System.Linq.Enumerable.Empty<string>())
+            foreach (string path in r.LayoutFiles ?? Enumerable.Empty<string>())
             {
-                string captured = path;
-                sources.Add(new LayoutSource(captured ?? "(null layout file)", delegate(out string problem) { return LayoutStore.Load(captured, out problem); }));
+                sources.Add(new LayoutSource(path ?? "(null layout file)", delegate(out string problem) { return LayoutStore.Load(path, out problem); }));
             }
-            IEnumerable<AiBusinessLayout> contents = r.LayoutContents;
-            foreach (AiBusinessLayout content in contents ?? System.Linq.Enumerable.Empty<AiBusinessLayout>())
+            foreach (AiBusinessLayout content in r.LayoutContents ?? Enumerable.Empty<AiBusinessLayout>())
             {
                 // A null content entry becomes a source that always fails, so the registration is
                 // rejected with this message.
                 if (content == null) { sources.Add(new LayoutSource("(null entry in LayoutContents)", NullContent)); continue; }
-                AiBusinessLayout captured = content;
-                sources.Add(new LayoutSource("content '" + captured.Name + "'", delegate(out string problem) { return LayoutStore.LoadContent(captured.Name, captured.Json, out problem); }));
+                sources.Add(new LayoutSource("content '" + content.Name + "'", delegate(out string problem) { return LayoutStore.LoadContent(content.Name, content.Json, out problem); }));
             }
             return sources;
         }
@@ -486,7 +481,7 @@ namespace BusinessBridge
             long value = 0;
             // Each part has at most 3 digits, so base 1000 packs the core without overlap. "0.1.0"
             // gives 1000.
-            foreach (string part in numbers) { int n; if (!Plain(part, out n)) return false; value = value * 1000 + n; }
+            foreach (string part in numbers) { if (!Plain(part, out int n)) return false; value = value * 1000 + n; }
 
             // A release (3) sorts above any pre-release (0-2) of the same core.
             int channel = 3, preNumber = 0;
@@ -527,12 +522,10 @@ namespace BusinessBridge
             // The checks run in order: acknowledged, current unparseable, no note for current,
             // then the seen comparison.
             if (acknowledgedThisSession) return null;
-            long currentKey;
-            if (!TryParse(current, out currentKey)) return null;
+            if (!TryParse(current, out long currentKey)) return null;
             ReleaseNote note = For(current);
             if (note == null || note.LineCount <= 0) return null;      // Silent upgrade is allowed.
-            long seenKey;
-            if (string.IsNullOrEmpty(seen) || !TryParse(seen, out seenKey)) return note;       // Updating from an old version.
+            if (string.IsNullOrEmpty(seen) || !TryParse(seen, out long seenKey)) return note;       // Updating from an old version.
             // The note shows only when the seen version is strictly older.
             return seenKey < currentKey ? note : null;                  // Older (a downgrade) or equal.
         }
@@ -557,9 +550,8 @@ namespace BusinessBridge
 
         public static string Read(IDictionary<string, string> data, string key)
         {
-            string value;
             // A null dictionary and a missing key both read as null.
-            return data == null || !data.TryGetValue(key, out value) ? null : value;
+            return data == null || !data.TryGetValue(key, out string value) ? null : value;
         }
 
         /// <summary>

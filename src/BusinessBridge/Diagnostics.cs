@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using BAModAPI;
 using BigAmbitions.ModsInternal;
 using UnityEngine;
@@ -554,7 +555,7 @@ namespace BusinessBridge
         /// </summary>
         internal static string Line(params string[] namesAndValues)
         {
-            var sb = new System.Text.StringBuilder("{");
+            var sb = new StringBuilder("{");
             for (int i = 0; i + 1 < namesAndValues.Length; i += 2)
             {
                 if (i > 0)
@@ -609,7 +610,7 @@ namespace BusinessBridge
             Escape(_sb, value);
         }
 
-        private static void Escape(System.Text.StringBuilder sb, string value)
+        private static void Escape(StringBuilder sb, string value)
         {
             if (value == null)
             {
@@ -645,7 +646,7 @@ namespace BusinessBridge
             sb.Append('"');
         }
 
-        private readonly System.Text.StringBuilder _sb = new System.Text.StringBuilder();
+        private readonly StringBuilder _sb = new StringBuilder();
         private bool _needComma;
         private int _indent;
     }

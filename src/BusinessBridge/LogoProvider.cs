@@ -102,18 +102,17 @@ namespace BusinessBridge
                 }
 
                 // Copies the keys, because entries are removed from Pending inside the loop.
-                string[] queued = Pending.Keys.ToList().ToArray();
+                string[] queued = Pending.Keys.ToArray();
                 foreach (string businessName in queued)
                 {
                     LogoSettings settings = Pending[businessName];
                     // Removed before the generator is started, so a name is never started twice.
                     // If Create throws, the names not yet reached stay queued for the next call.
                     Pending.Remove(businessName);
-                    // The callback gets its own copy of the name, which OnGenerated uses to check
-                    // and refresh that business.
-                    string captured = businessName;
+                    // The callback gets the name, which OnGenerated uses to check and refresh that
+                    // business.
                     BusinessLogoGenerator.Create(businessName, settings, LogoFolder(businessName), false,
-                        new UnityAction(() => OnGenerated(captured)));
+                        new UnityAction(() => OnGenerated(businessName)));
                 }
 
                 BridgeLog.Info("logo", "AI logos: generating into the game's modded-logo folder for " + string.Join(", ", queued));

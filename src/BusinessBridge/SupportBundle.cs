@@ -138,10 +138,9 @@ namespace BusinessBridge
                 {
                     if (staging != null && Directory.Exists(staging)) Directory.Delete(staging, true);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // A stray staging folder is wiped by the next bundle.
-                    _ = ex;
                 }
             }
         }
@@ -157,10 +156,9 @@ namespace BusinessBridge
                 string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
                 return string.IsNullOrEmpty(documents) ? null : Path.Combine(documents, "Big Ambitions", "BusinessBridge Support");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // An unavailable Documents folder is the fallback case, not an error.
-                _ = ex;
                 return null;
             }
         }
@@ -202,9 +200,8 @@ namespace BusinessBridge
             {
                 if (!string.IsNullOrEmpty(path) && File.Exists(path)) File.Delete(path);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
             }
         }
 
@@ -381,10 +378,9 @@ namespace BusinessBridge
                         pairs.Add(new KeyValuePair<string, string>(game.seed, Anon.Token("seed", game.seed)));
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // On failure the pairs collected so far are still sorted and returned.
-                _ = ex;
             }
             // A longer identifier that contains a shorter one, such as a 12-character id that
             // includes an 8-character one, is then replaced whole instead of being split.

@@ -162,10 +162,9 @@ namespace BusinessBridge
                 var set = new HashSet<AiBusinessDefault>(live);
                 return templates.All(set.Contains);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // A check we cannot make is not a reason to declare success.
-                _ = ex;
                 return false;
             }
         }
@@ -224,7 +223,7 @@ namespace BusinessBridge
                 // A null type name groups under the empty string. Ordinal ordering keeps the
                 // output stable between runs.
                 foreach (IGrouping<string, AiBusinessDefault> group in all.Where(d => d != null)
-                    .GroupBy(d => d.businessTypeName ?? string.Empty).OrderBy(g => g.Key, System.StringComparer.Ordinal))
+                    .GroupBy(d => d.businessTypeName ?? string.Empty).OrderBy(g => g.Key, StringComparer.Ordinal))
                 {
                     json.Object(null).Prop("businessType", group.Key).Prop("templates", group.Count())
                         .Prop("fromBusinessBridge", group.Count(TemplateFactory.IsBridgeTemplate)).EndObject();

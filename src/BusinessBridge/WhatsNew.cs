@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Localizor;
 using Localizor.LanguageChangeEvent;
 using Player.HUD.ItemInfoOverlays;
@@ -98,7 +97,7 @@ namespace BusinessBridge
         /// The newer of the two records, compared numerically rather than as text.
         /// </summary>
         internal static string Acknowledged(string characterId,
-                                            System.Collections.Generic.IDictionary<string, string> saveData)
+                                            IDictionary<string, string> saveData)
         {
             return WhatsNewStore.Newest(WhatsNewStore.Read(characterId),
                                         SaveStore.Read(saveData, SaveStore.WhatsNewSeenKey));

@@ -280,7 +280,7 @@ namespace GarriLix.Harmony {
             var info = PatchInfo(target);
             // A null patch info means there is no patch state to read, and it yields an empty list
             // rather than null.
-            if (info == null) return System.Array.Empty<string>();
+            if (info == null) return Array.Empty<string>();
             var result = new List<string>();
             // Guard each owner entry rather than assume every entry is set.
             foreach (var o in (System.Collections.IEnumerable)_owners.GetValue(info)) {
