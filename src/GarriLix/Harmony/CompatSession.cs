@@ -105,8 +105,8 @@ namespace GarriLix.Harmony
             _info(_prefix + " " + _modName + " " + _modVersion +
                 " (assembly mvid " + SafeMvid(Assembly.GetExecutingAssembly()) +
                 ") - optional enhancement check, Harmony id '" + _harmonyId + "'");
-            foreach (var ai in _candidates.Inventory)
-                _info(string.Format("{0}   Harmony assembly loaded: {1}", _prefix, ai));
+            foreach (var info in _candidates.Inventory)
+                _info(string.Format("{0}   Harmony assembly loaded: {1}", _prefix, info));
             if (_candidates.Inventory.Count == 0)
                 _info(_prefix + "   no Harmony assembly is loaded");
             _info(_prefix + "   shared public 0Harmony: " + _candidates.PublicDetail);

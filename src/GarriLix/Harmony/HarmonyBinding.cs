@@ -178,14 +178,14 @@ namespace GarriLix.Harmony {
                 // The binding is inspect-only, so its id never reaches a Harmony instance.
                 if (!ReflectionHarmonyEngine.TryCreate(e.Assembly,
                         "garrilix.inspect", EngineTier.SharedPublic,
-                        true, out var other, out var oe)) {
+                        true, out var other, out var why)) {
                     // Cannot be inspected: refused, because saying "not patched
                     // by it" instead would be reading permission out of nothing.
                     conflict = new Conflict {
                         Engine = e,
                         Owners = Array.Empty<string>(),
                         Detail = "cannot inspect the patch state of " + e
-                            + " (" + oe + "); not patching rather than risk replacing its detours"
+                            + " (" + why + "); not patching rather than risk replacing its detours"
                     };
                     return true;
                 }
@@ -245,8 +245,8 @@ namespace GarriLix.Harmony {
                     try {
                         // Unlike FindConflict, an engine that cannot be bound is simply left out
                         // here, since this only describes patchers and decides nothing.
-                        if (!ReflectionHarmonyEngine.TryCreate(e.Assembly, "garrilix.inspect", EngineTier.SharedPublic, true, out var x, out _)) continue;
-                        foreach (var p in x.Patches(t)) {
+                        if (!ReflectionHarmonyEngine.TryCreate(e.Assembly, "garrilix.inspect", EngineTier.SharedPublic, true, out var other, out _)) continue;
+                        foreach (var p in other.Patches(t)) {
                             rows.Add("[" + e.Name + " " + e.Version + "] " + p.Owner + " (" + p.Kind + ", defined by "
                                      + (ModAttribution.ModForAssembly(p.Assembly) ?? SafeName(p.Assembly)) + ")");
                         }
